@@ -232,7 +232,7 @@ namespace Babe
             VerticalAlignment = VerticalAlignment.Stretch,
         };
 
-        UIElement LoadIcon(string key) => ((DataTemplate)Root.Resources[key]).LoadContent();
+        UIElement LoadIcon(string key) => (UIElement)((DataTemplate)Root.Resources[key]).LoadContent();
 
         Path CategoryIcon(Category option)
         {

@@ -5,7 +5,7 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
 {
     class AutoInitialize
     {
-        [System.Runtime.CompilerServices.ModuleInitializer]
+        [global::System.Runtime.CompilerServices.ModuleInitializer]
         static internal void InitializeWindowsAppSDK() 
         {
             Foundation.UndockedRegFreeWinRTCS.AutoInitialize.AccessWindowsAppSDK();
@@ -27,5 +27,11 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 
             NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
         }
+    }
+
+    static class NativeMethods
+    {
+        [global::System.Runtime.InteropServices.DllImport("Microsoft.WindowsAppRuntime.dll")]
+        internal static extern int WindowsAppRuntime_EnsureIsLoaded();
     }
 }

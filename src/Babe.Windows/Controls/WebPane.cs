@@ -64,7 +64,7 @@ public sealed partial class WebPane : Grid, IDisposable {
         core.Settings.AreDefaultContextMenusEnabled = Role == WebRole.Browser;
         core.Settings.IsStatusBarEnabled = false;
         core.NavigationStarting += (_, e) => {
-            if (Role != WebRole.Browser && !SharedWeb.SiteUri(e.Uri, out _))
+            if (Role != WebRole.Browser && !SharedWeb.SiteUri(e.Uri, out var _))
             { e.Cancel = true; return; }
             if (Role == WebRole.Browser && e.Uri != "about:blank" && SharedWeb.Address(e.Uri) == null)
             { e.Cancel = true; return; }
@@ -247,6 +247,23 @@ public sealed partial class WebPane : Grid, IDisposable {
         }
     }
 
+    private void Receive(string source, string json) {
+        if (IsDisposed || !SharedWeb.SiteUri(source, out _)) return;
+        if (DocumentToken == null) { pending.Add((source, json)); return; }
+        PageMessage message;
+        try {
+            var root = JsonSerializer.Deserialize<JsonElement>(json);
+            if (root.ValueKind != JsonValueKind.Object
+                || !root.TryGetProperty("version", out var version) || version.ValueKind != JsonValueKind.Number || version.GetDouble() != 1
+                || !root.TryGetProperty("type", out var type) || type.ValueKind != JsonValueKind.String
+                || !root.TryGetProperty("payload", out var payload)
+                || !root.TryGetProperty("documentToken", out var token) || token.ValueKind != JsonValueKind.String) return;
+            message = new PageMessage(type.GetString()!, payload, token.GetString()!);
+        } catch (JsonException) { return; }
+        if (message.Type == "babeLayoutReady" && message.Token == DocumentToken) SetCover(false);
+        Message?.Invoke(this, message);
+    }
+
     private void SetCover(bool loading) {
         error.Text = ""; retry.Visibility = Visibility.Collapsed; spinner.IsActive = loading;
         cover.Visibility = loading || !HasContent ? Visibility.Visible : Visibility.Collapsed;
@@ -269,3 +286,5 @@ public sealed partial class WebPane : Grid, IDisposable {
         View.Close(); Children.Clear();
     }
 }
+
+public enum WebRole { List, Performer, Browser }

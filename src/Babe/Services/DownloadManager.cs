@@ -335,3 +335,12 @@ public sealed class DownloadManager
     }
   }
 }
+
+public enum TransferState
+{
+  ChoosingDestination,
+  Downloading,
+  Completed,
+  Cancelled,
+  Failed,
+}

@@ -1,0 +1,1 @@
+window.babeHost.style('performer.css');
