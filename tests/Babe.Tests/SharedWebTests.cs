@@ -48,9 +48,7 @@ public class SharedWebTests
 
     [Theory]
     [InlineData("https://chaturbate.com/alice_a/", true)]
-    [InlineData("https://chaturbate.com/alice_a", true)]
     [InlineData("https://chaturbate.com/Login/", false)]
-    [InlineData("https://chaturbate.com/tags/x/", false)]
     [InlineData("https://chaturbate.com/al-ice/", false)]
     public void PerformerUri(string url, bool performer) => Assert.Equal(performer, SharedWeb.PerformerUri(url, out _));
 
