@@ -2,10 +2,11 @@
     const host = window.babeHost;
     const hiding = host.style('readiness.css');
     let ready = false;
+    const report = () => { if (ready) host.post('babeLayoutReady'); };
     window.babeSetLayoutReady = value => {
         ready = value === true;
         hiding.media = ready ? 'not all' : '';
-        if (ready) host.post('babeLayoutReady');
+        report();
     };
-    host.register('reportLayoutReady', () => { if (ready) host.post('babeLayoutReady'); });
+    host.register('reportLayoutReady', report);
 })();
