@@ -30,7 +30,7 @@ public class DownloadEntryTests
     [Theory]
     [InlineData(TransferState.ChoosingDestination, 0, 0, null, "Choosing save location…")]
     [InlineData(TransferState.Downloading, 1536, 3L * 1024 * 1024, null, "1.5 KB of 3 MB")]
-    [InlineData(TransferState.Downloading, 2L * 1024 * 1024 * 1024, 0, null, "2 GB downloaded")]
+    [InlineData(TransferState.Downloading, 2L * 1024 * 1024 * 1024, -1, null, "2 GB downloaded")]
     [InlineData(TransferState.Completed, 0, 0, null, "Completed")]
     [InlineData(TransferState.Cancelled, 0, 0, null, "Cancelled")]
     [InlineData(TransferState.Failed, 0, 0, "NetworkFailed", "Failed: NetworkFailed")]
