@@ -116,7 +116,7 @@ public sealed partial class WebPane : Grid, IDisposable {
         };
         if (Role == WebRole.Browser) return;
         var end = shared.Compose(Role == WebRole.List ? "listEnd" : "performerEnd");
-        var list = shared.Compose("readinessStart") + (Role == WebRole.Performer ? $"\n{shared.Compose("performerStart")}" : "");
+        var start = shared.Compose("readinessStart") + (Role == WebRole.Performer ? $"\n{shared.Compose("performerStart")}" : "");
         var setup = "window.__babeWindowsToken = crypto.randomUUID();\r\n" +
             "window.babeHost.post = (type, payload = null) => window.chrome.webview.postMessage({\r\n" +
             "    version: 1, type, payload, documentToken: window.__babeWindowsToken\r\n});";
@@ -209,7 +209,7 @@ public sealed partial class WebPane : Grid, IDisposable {
             "        document.addEventListener(name, () => { pull = null; }, { capture: true, passive: true });\r\n" +
             "})();";
         await core.AddScriptToExecuteOnDocumentCreatedAsync("if(window.top===window && location.origin==='https://chaturbate.com'){\n" +
-            $"{list}\n{setup}\ndocument.addEventListener('DOMContentLoaded',()=>{{\n{end}\n{refresh}\n{gestures}\n}},{{once:true}});\n}}");
+            $"{start}\n{setup}\ndocument.addEventListener('DOMContentLoaded',()=>{{\n{end}\n{refresh}\n{gestures}\n}},{{once:true}});\n}}");
     }
 
     public async Task NavigateAsync(string url) {
@@ -219,7 +219,7 @@ public sealed partial class WebPane : Grid, IDisposable {
         var attempt = initialization ??= InitializeAsync();
         try {
             await attempt;
-            if (!IsDisposed && generation == requestGeneration) Core!.Navigate(url!);
+            if (!IsDisposed && generation == requestGeneration) Core!.Navigate(url);
         } catch (Exception e) {
             if (attempt.IsFaulted && initialization == attempt) initialization = null;
             if (generation == requestGeneration) Fail(e.Message);
