@@ -16,7 +16,7 @@ public sealed class PaneGrid : Panel {
   }
  }
  public List<WebPane> Panes { get; } = new();
- readonly GridAxis columns = new(), rows = new(); readonly List<(DividerHandle,bool,int)> dividers = new(); readonly List<Button> targets = new();
+ readonly GridAxis columns = new(), rows = new(); readonly List<(DividerHandle Handle, bool Vertical, int Index)> dividers = new(); readonly List<Button> targets = new();
  public WebPane? Expanded { get; set; } public WebPane? SwapSource { get; private set; } public event Action<WebPane>? SwapSelected;
 
  public PaneGrid() {
@@ -25,7 +25,7 @@ public sealed class PaneGrid : Panel {
 
  public void SetLayout(PaneLayout layout) {
   columns.Reset(layout.Columns); rows.Reset(layout.Rows);
-  foreach (var divider in dividers) Children.Remove(divider.Item1); dividers.Clear();
+  foreach (var divider in dividers) Children.Remove(divider.Handle); dividers.Clear();
   for (int i = 1; i < layout.Columns; i++) AddDivider(true, i);
   for (int i = 1; i < layout.Rows; i++) AddDivider(false, i);
   Refresh();
@@ -59,22 +59,22 @@ public sealed class PaneGrid : Panel {
 
  public void Refresh() {
   foreach (var pane in Panes) pane.Visibility = Expanded == null || pane == Expanded ? Visibility.Visible : Visibility.Collapsed;
-  foreach (var divider in dividers) divider.Item1.Visibility = Expanded == null && SwapSource == null ? Visibility.Visible : Visibility.Collapsed;
+  foreach (var divider in dividers) divider.Handle.Visibility = Expanded == null && SwapSource == null ? Visibility.Visible : Visibility.Collapsed;
   InvalidateMeasure(); InvalidateArrange();
  }
 
  void AddDivider(bool vertical, int index) {
-  var thumb = new DividerHandle(vertical); ToolTipService.SetToolTip(thumb.Thumb, "Drag to resize; arrow keys adjust by 5%");
-  AutomationProperties.SetName(thumb.Thumb, $"{(vertical ? "Column" : "Row")} divider {index}");
+  var handle = new DividerHandle(vertical); ToolTipService.SetToolTip(handle.Thumb, "Drag to resize; arrow keys adjust by 5%");
+  AutomationProperties.SetName(handle.Thumb, $"{(vertical ? "Column" : "Row")} divider {index}");
   var axis = vertical ? columns : rows;
-  thumb.Thumb.DragDelta += (_, e) => { var total = vertical ? ActualWidth : ActualHeight; axis.Move(index, axis.Splits[index] + (vertical ? e.HorizontalChange : e.VerticalChange) / Math.Max(1, total - axis.Count + 1), total); InvalidateMeasure(); };
-  thumb.Thumb.KeyDown += (_, e) => {
+  handle.Thumb.DragDelta += (_, e) => { var total = vertical ? ActualWidth : ActualHeight; axis.Move(index, axis.Splits[index] + (vertical ? e.HorizontalChange : e.VerticalChange) / Math.Max(1, total - axis.Count + 1), total); InvalidateMeasure(); };
+  handle.Thumb.KeyDown += (_, e) => {
    var delta = e.Key is Windows.System.VirtualKey.Left or Windows.System.VirtualKey.Up ? -.05 : e.Key is Windows.System.VirtualKey.Right or Windows.System.VirtualKey.Down ? .05 : 0;
    if (delta == 0) return;
    axis.Move(index, axis.Splits[index] + delta, vertical ? ActualWidth : ActualHeight);
    InvalidateMeasure(); e.Handled = true;
   };
-  dividers.Add((thumb, vertical, index)); Children.Add(thumb);
+  dividers.Add((handle, vertical, index)); Children.Add(handle);
  }
 
  protected override Size MeasureOverride(Size availableSize) {
