@@ -2,6 +2,7 @@ namespace Babe.Services;
 
 using System;
 using System.Runtime.InteropServices;
+using Windows.System;
 using WinRT;
 
 // Escape, caught by a thread keyboard hook before anything else sees it.
@@ -19,7 +20,7 @@ public sealed class KeyboardRouter : IDisposable
 
     this.callback = (code, key, flags) =>
     {
-      if (code >= 0 && (nint)key == VK_ESCAPE)
+      if (code >= 0 && key == VK_ESCAPE)
       {
         bool released = (flags.ToInt64() & 0x80000000) != 0;
 
@@ -34,13 +35,13 @@ public sealed class KeyboardRouter : IDisposable
         {
           if (repeated && consumed)
           {
-            return (nint)1; // swallow the repeats of a key already handled
+            return 1; // swallow the repeats of a key already handled
           }
 
-          if (!IsDown(0x11) && !IsDown(0x10) && !IsDown(0x12) && handleEscape())
+          if (!IsDown(VirtualKey.Control) && !IsDown(VirtualKey.Shift) && !IsDown(VirtualKey.Menu) && handleEscape())
           {
             consumed = true;
-            return (nint)1;
+            return 1;
           }
         }
       }
@@ -59,7 +60,7 @@ public sealed class KeyboardRouter : IDisposable
     }
   }
 
-  private static bool IsDown(int key) => (GetKeyState(key) & 0x8000) != 0;
+  private static bool IsDown(VirtualKey key) => (GetKeyState((int)key) & 0x8000) != 0;
 
   private delegate nint HookProc(int code, nuint wparam, nint lparam);
 
