@@ -29,7 +29,7 @@ namespace Babe
         // =========================
         // State
         // =========================
-        static readonly SolidColorBrush SelectedIcon = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 51, 119, 245));
+        static readonly SolidColorBrush SelectedIconColor = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 51, 119, 245));
         static readonly SolidColorBrush LayoutIconColor = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 160, 160, 160));
         static readonly SolidColorBrush CategoryIconColor = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 231, 231, 231));
         readonly Preferences preferences = Preferences.Load();
@@ -299,14 +299,14 @@ namespace Babe
                 var active = ((PaneLayout)button.Tag).Id == layout.Id;
                 AutomationProperties.SetItemStatus(button, active ? "Selected" : "");
                 foreach (Rectangle child in ((Grid)button.Content).Children)
-                    child.Stroke = active ? SelectedIcon : LayoutIconColor;
+                    child.Stroke = active ? SelectedIconColor : LayoutIconColor;
             }
             foreach (Button button in CategoryChoices.Children)
             {
                 var active = ((Category)button.Tag).Id == category.Id;
                 AutomationProperties.SetItemStatus(button, active ? "Selected" : "");
                 var icon = (Path)button.Content;
-                var color = active ? SelectedIcon : CategoryIconColor;
+                var color = active ? SelectedIconColor : CategoryIconColor;
                 if (icon.Fill != null)
                     icon.Fill = color;
                 else
@@ -710,9 +710,8 @@ namespace Babe
 
         void Address_LostFocus(object sender, RoutedEventArgs e)
         {
-            var pane = browser;
-            if (pane?.Url is { Length: > 0 })
-                AddressBox.Text = pane.Url;
+            if (browser?.Url is { Length: > 0 })
+                AddressBox.Text = browser.Url;
         }
 
         void ClearDownloads_Click(object sender, RoutedEventArgs e) => downloads.ClearFinished();
